@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 using BrariVan.Framework.ErrorHandling;
 
 namespace BrariVan.Core.FileStorage.FileStorageImpl
@@ -7,6 +8,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
     /// Represent the exception for the component FilStorageImp
     /// </summary>
     [global::System.Diagnostics.DebuggerNonUserCode]
+    [Serializable]
     internal class FileStorageException : BrariVanException
     {
         /// <summary>
@@ -29,6 +31,17 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
         /// </summary>
         public FileStorageException(Exception innerException, ErrorCode errorCode, params object[] messages)
             : base(innerException, new FileStorageErrorProvider(), errorCode.ToString(), messages)
+        { }
+
+        /// <summary>
+        /// Wraps an unexpected exception; its type name is the code and its message the message.
+        /// </summary>
+        public FileStorageException(Exception innerException)
+            : base(innerException, new FileStorageErrorProvider(), innerException.GetType().Name, innerException.Message)
+        { }
+
+        private FileStorageException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
         { }
     }
 

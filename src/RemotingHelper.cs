@@ -41,7 +41,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             {
                 if (_deploymentSpec == null)
                 {
-                    _deploymentSpec = ConfigurationManager.DeploymentSpec;
+                    _deploymentSpec = FileStorage.ConfigurationManager.DeploymentSpec;
                     if (_deploymentSpec == null)
                         throw new FileStorageException(ErrorCode.ComponentInitializationError, "Deployment Spec is null");
                 }
