@@ -1,12 +1,18 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Http;
+using System.Threading;
 using BrariVan.Core.FileStorage;
+using BrariVan.Core.FileStorage.FileStorageImpl;
 
 namespace FileStorageExample
 {
     /// <summary>
-    /// Does one FileStorage operation per run, through the FileStorage that the configuration names.
+    /// Does one FileStorage operation per run, through the FileStorage that the configuration names,
+    /// or serves the FileStorage service until told to stop.
     /// </summary>
     internal static class Program
     {
@@ -15,11 +21,16 @@ namespace FileStorageExample
             "       FileStorageExample create REPOSITORY PATH LOCALFILE\n" +
             "       FileStorageExample delete REPOSITORY PATH...\n" +
             "       FileStorageExample copy REPOSITORY SOURCE FOLDER...\n" +
-            "       FileStorageExample rename REPOSITORY SOURCE NEWNAME";
+            "       FileStorageExample rename REPOSITORY SOURCE NEWNAME\n" +
+            "       FileStorageExample serve     (then status, reinit or stop on standard input)";
 
         private static int Main(string[] args)
         {
             string command = args.Length > 0 ? args[0] : "";
+            if (command == "serve" && args.Length == 1)
+            {
+                return Serve();
+            }
             int minimum = command == "get" || command == "delete" ? 3 : 4;
             bool several = command == "delete" || command == "copy";
             if (!new[] { "get", "create", "delete", "copy", "rename" }.Contains(command) ||
@@ -31,6 +42,9 @@ namespace FileStorageExample
 
             try
             {
+                // The service's http channel takes the binary formatter only, and Mono's default
+                // http client channel speaks SOAP.
+                ChannelServices.RegisterChannel(new HttpClientChannel(new Hashtable(), new BinaryClientFormatterSinkProvider()), false);
                 using (FileStorage fileStorage = FileStorageFactory.GetInstance(null))
                 {
                     Run(fileStorage, command, args);
@@ -42,6 +56,46 @@ namespace FileStorageExample
                 Console.Error.WriteLine(ex.GetType().Name + ": " + ex.Message);
                 return 1;
             }
+        }
+
+        /// <summary>
+        /// Starts the FileStorage service on a thread of its own, which Start holds until Stop, and
+        /// answers the commands on standard input; stop, or the end of input, stops it.
+        /// </summary>
+        private static int Serve()
+        {
+            FileStorageServer server = new FileStorageServer();
+            server.EnableServerMode = true;
+            Thread serverThread = new Thread(server.Start);
+            serverThread.Start();
+
+            string line;
+            while ((line = Console.ReadLine()) != null && line.Trim() != "stop")
+            {
+                try
+                {
+                    switch (line.Trim())
+                    {
+                        case "status":
+                            Console.WriteLine("IsRunning=" + server.IsRunning);
+                            Console.WriteLine(server.GetInstanceInformation());
+                            break;
+                        case "reinit":
+                            server.Reinitialize(null);
+                            break;
+                        default:
+                            Console.Error.WriteLine("commands: status, reinit, stop");
+                            break;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.Error.WriteLine(ex.GetType().Name + ": " + ex.Message);
+                }
+            }
+            server.Stop();
+            serverThread.Join();
+            return 0;
         }
 
         private static void Run(FileStorage fileStorage, string command, string[] args)

@@ -57,6 +57,13 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
 
     #endregion
 
+        // Under Mono a refused tcp connection arrives as a RemotingException, an http one as a
+        // WebException around the SocketException.
+        private static bool IsUnreachable(Exception ex)
+        {
+            return ex is SocketException || ex is RemotingException || ex.InnerException is SocketException;
+        }
+
     #region IRemoteComponent implementation
 
         public override InstanceInformation GetInstanceInformation()
@@ -121,7 +128,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             {
                 throw;
             }
-            catch (SocketException)
+            catch (Exception ex) when (IsUnreachable(ex))
             {
                 // We could not connect to the remote service > issue an exception
                 string message = "Could not contact FileStorage Service at " + RemotingHelper.GetRemoteURI();
@@ -180,7 +187,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             {
                 throw;
             }
-            catch (SocketException)
+            catch (Exception ex) when (IsUnreachable(ex))
             {
                 // We could not connect to the remote service -> issue an exception
                 string message = "Could not contact FileStorage Service at " + RemotingHelper.GetRemoteURI();
@@ -237,7 +244,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             {
                 throw;
             }
-            catch (SocketException)
+            catch (Exception ex) when (IsUnreachable(ex))
             {
                 // We could not connect to the remote service -> issue an exception
                 string message = "Could not contact FileStorage Service at " + RemotingHelper.GetRemoteURI();
@@ -290,7 +297,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             {
                 throw;
             }
-            catch (SocketException)
+            catch (Exception ex) when (IsUnreachable(ex))
             {
                 // We could not connect to the remote service -> issue an exception
                 string message = "Could not contact FileStorage Service at " + RemotingHelper.GetRemoteURI();
@@ -348,7 +355,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             {
                 throw;
             }
-            catch (SocketException)
+            catch (Exception ex) when (IsUnreachable(ex))
             {
                 // We could not connect to the remote service -> issue an exception
                 string message = "Could not contact FileStorage Service at " + RemotingHelper.GetRemoteURI();
@@ -402,7 +409,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             {
                 throw;
             }
-            catch (SocketException)
+            catch (Exception ex) when (IsUnreachable(ex))
             {
                 // We could not connect to the remote service -> issue an exception
                 string message = "Could not contact FileStorage Service at " + RemotingHelper.GetRemoteURI();
@@ -456,7 +463,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             {
                 throw;
             }
-            catch (SocketException)
+            catch (Exception ex) when (IsUnreachable(ex))
             {
                 // We could not connect to the remote service -> issue an exception
                 string message = "Could not contact FileStorage Service at " + RemotingHelper.GetRemoteURI();

@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
+using System.Threading;
 using BrariVan.Core.Credential;
 using BrariVan.Core.FileStorage;
 
@@ -105,6 +107,89 @@ namespace BrariVan.Core.FileStorage.Tests
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return Tuple.Create(process.ExitCode, output, error.Result);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The example's serve command in a child process, started and ready.
+    /// </summary>
+    internal sealed class ExampleServer : IDisposable
+    {
+        private readonly Process _process;
+        private readonly StringBuilder _output = new StringBuilder();
+        private readonly StringBuilder _error = new StringBuilder();
+
+        public ExampleServer(string configuration)
+        {
+            _process = TestSupport.StartExample(configuration, "serve");
+            _process.OutputDataReceived += (sender, e) => { lock (_output) _output.AppendLine(e.Data); };
+            _process.ErrorDataReceived += (sender, e) => { lock (_error) _error.AppendLine(e.Data); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            WaitFor(() => Error, "*** Successfully started FileStorage Service");
+        }
+
+        public string Output
+        {
+            get { lock (_output) return _output.ToString(); }
+        }
+
+        public string Error
+        {
+            get { lock (_error) return _error.ToString(); }
+        }
+
+        /// <summary>
+        /// Sends a command; status is answered once every command before it is done.
+        /// </summary>
+        public void Send(string command)
+        {
+            _process.StandardInput.WriteLine(command);
+        }
+
+        public string Status()
+        {
+            int before = Output.Length;
+            Send("status");
+            WaitFor(() => Output.Substring(before), "ImplementationAssemblyVersion=");
+            return Output.Substring(before);
+        }
+
+        /// <summary>
+        /// Sends stop and waits for the process to end; returns its exit code.
+        /// </summary>
+        public int Stop()
+        {
+            Send("stop");
+            Assert(_process.WaitForExit(20000), "the server did not stop");
+            _process.WaitForExit();
+            return _process.ExitCode;
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill();
+            }
+            _process.Dispose();
+        }
+
+        private void WaitFor(Func<string> text, string expected)
+        {
+            for (int waited = 0; !text().Contains(expected); waited += 50)
+            {
+                Assert(waited < 30000 && !_process.HasExited, "no '" + expected + "' from the server: " + Error);
+                Thread.Sleep(50);
+            }
+        }
+
+        private static void Assert(bool condition, string message)
+        {
+            if (!condition)
+            {
+                throw new Xunit.Sdk.XunitException(message);
             }
         }
     }
