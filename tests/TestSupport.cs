@@ -162,7 +162,7 @@ namespace BrariVan.Core.FileStorage.Tests
         public int Stop()
         {
             Send("stop");
-            Assert(_process.WaitForExit(20000), "the server did not stop");
+            Xunit.Assert.True(_process.WaitForExit(20000), "the server did not stop");
             _process.WaitForExit();
             return _process.ExitCode;
         }
@@ -180,16 +180,8 @@ namespace BrariVan.Core.FileStorage.Tests
         {
             for (int waited = 0; !text().Contains(expected); waited += 50)
             {
-                Assert(waited < 30000 && !_process.HasExited, "no '" + expected + "' from the server: " + Error);
+                Xunit.Assert.True(waited < 30000 && !_process.HasExited, "no '" + expected + "' from the server: " + Error);
                 Thread.Sleep(50);
-            }
-        }
-
-        private static void Assert(bool condition, string message)
-        {
-            if (!condition)
-            {
-                throw new Xunit.Sdk.XunitException(message);
             }
         }
     }
