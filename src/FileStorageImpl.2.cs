@@ -587,7 +587,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             if (_interceptor != null)
             {
                 Log.Debug("Requesting component reinitialization...");
-                _interceptor.OnReinit(_credentials);
+                _interceptor.OnReinit(initData);
             }
         }
 
@@ -1205,8 +1205,6 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
                 {
                     if (_interceptorClassInitialized == false)
                     {
-                        _interceptorClassInitialized = true;
-
                         // Dynamically load implementation class
                         try
                         {
@@ -1236,6 +1234,8 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
                             // Any exceptions at this point are system errors.
                             throw new FileStorageException(ex, ErrorCode.ComponentInitializationError, "Service Interceptor");
                         }
+
+                        _interceptorClassInitialized = true;
                     }
                 }
             }

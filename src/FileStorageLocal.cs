@@ -23,8 +23,9 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
         /// </summary>
         private static object ObjectLock = new object( );
         private static string ImplementationClassName;
-        private static InstanceInformation InstanceInfo;
+        private InstanceInformation InstanceInfo;
         private static IInstanceCreationStrategy CreationStrategy;
+        private static InstanceCreationStrategyType CreationStrategyType;
         private static bool IsCreationStrategyInitialized;
 
         /// <summary>
@@ -113,9 +114,8 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
         /// details about service component instance</returns>
         public override InstanceInformation GetInstanceInformation()
         {
-            // Cached statically, so every instance reports the first instance's URI, port and
-            // version. ImplementationClassName is null if this runs before any OnInit.
-            if (InstanceInfo == null)
+            // Cached per instance, and made again while the implementation class name is not yet known.
+            if (InstanceInfo == null || InstanceInfo.ImplementationClassName == null)
             {
                 // Create the instance information object
                 InstanceInfo = new InstanceInformation("N/A", "FileStorage",
@@ -554,9 +554,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
                 lock (ObjectLock)
                 {
                     var fileStorageImpl = (FileStorageImpl) CreationStrategy.GetInstance(ImplementationClassName);
-                    // The singleton is reinitialized with this wrapper's stored credentials, not
-                    // with initData.
-                    fileStorageImpl.OnReinit(_credentials);
+                    fileStorageImpl.OnReinit(initData);
                 }
             }
         }
@@ -581,10 +579,6 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
         private FileStorageImpl GetImplementationInstance()
         {
             FileStorageImpl fileStorageImpl = null;
-            // strategyType starts as AlwaysCreate and is only overwritten by the first caller that
-            // initializes the strategy. Every later instance therefore stamps AlwaysCreate on its
-            // implementation, whatever strategy is actually configured.
-            InstanceCreationStrategyType strategyType = InstanceCreationStrategyType.AlwaysCreate;
             // Double-checked initialization. The unlocked test skips the lock once setup is done,
             // and the second test inside the lock stops two threads that raced past the first
             // check from building the strategy twice.
@@ -598,7 +592,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
                         ImplementationClassName = ConfigurationManager.DeploymentSpec.ImplementationClass;
 
                         // Get the instance creation strategy
-                        strategyType = ConfigurationManager.DeploymentSpec.InstanceCreationStrategy;
+                        CreationStrategyType = ConfigurationManager.DeploymentSpec.InstanceCreationStrategy;
 
                         ConfigurationSection frameworkConfigurationSection = 
                             RampComponentConfiguration.GetComponentFrameworkConfigurationSection();
@@ -608,7 +602,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
                         // its Class attribute.
                         String strategyClass = frameworkConfigurationSection.GetParameter(
                                 Enum.GetName(typeof(InstanceCreationStrategyType),
-                                strategyType) + "InstanceCreationStrategy").GetAttribute("Class").Value;
+                                CreationStrategyType) + "InstanceCreationStrategy").GetAttribute("Class").Value;
 
                         // Type.GetType returns null for a name it cannot resolve, and
                         // Activator.CreateInstance then throws. That exception leaves
@@ -632,7 +626,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
                     // A singleton is initialized once, here under the lock, with the credentials
                     // of the first instance to get this far. Later instances reuse it without
                     // calling OnInit again.
-                    if (CreationStrategy is SingletonInstanceCreationStrategy)
+                    if (!IsCreationStrategyInitialized && CreationStrategy is SingletonInstanceCreationStrategy)
                     {
                         fileStorageImpl = (FileStorageImpl)CreationStrategy.GetInstance(ImplementationClassName);
                         fileStorageImpl.OnInit(_credentials);
@@ -659,7 +653,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             }
 
             // Set the creational strategy so that interceptors can use it if they need to
-            fileStorageImpl.CreationStrategyType = strategyType;
+            fileStorageImpl.CreationStrategyType = CreationStrategyType;
 
             return fileStorageImpl;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Text;
 using BrariVan.Core.FileStorage.FileStorageImpl;
 using BrariVan.Framework.Component;
@@ -152,6 +153,23 @@ namespace BrariVan.Core.FileStorage.Tests
                 }
                 Assert.Contains("Reinitializing FileStorage Service...", singleton.Error);
                 Assert.DoesNotContain("Reinitializing", alwaysCreate.Error);
+            }
+        }
+
+        [Fact]
+        public void EveryWrapperStampsTheConfiguredStrategyOnItsImplementation()
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            using (FileStorage first = TestSupport.Open())
+            using (FileStorage second = TestSupport.Open())
+            {
+                foreach (FileStorage fileStorage in new[] { first, second })
+                {
+                    FileStorageInterceptor interceptor = (FileStorageInterceptor) typeof(FileStorageLocal).GetField("_interceptor", Private).GetValue(fileStorage);
+                    object secure = interceptor.SecureDelegator;
+                    object implementation = secure.GetType().GetField("impl", Private).GetValue(secure);
+                    Assert.Equal(InstanceCreationStrategyType.Singleton, implementation.GetType().GetProperty("CreationStrategyType").GetValue(implementation));
+                }
             }
         }
 
