@@ -90,7 +90,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
         /// <returns>File content</returns>
         public override FileContent Get(string repositoryName, string path)
         {
-            FileContent mc = null;
+            FileContent fileContent = null;
             try
             {
                 // Initiate client-side timing
@@ -107,7 +107,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
                 }
 
                	// Pass the call down to the file storage service
-                mc = _interceptor.Get(repositoryName, path);
+                fileContent = _interceptor.Get(repositoryName, path);
 
                 // Invoke observer
                 if (Observer != null)
@@ -135,7 +135,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             {
                 throw new FileStorageException(ex);
             }
-            return mc;
+            return fileContent;
         }
 
         #endregion

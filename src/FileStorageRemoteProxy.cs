@@ -92,13 +92,13 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
         /// <returns>File content</returns>
         public FileContent Get(SecurityCredentials credentials, string repositoryName, string path)
         {
-            FileContent mc;
+            FileContent fileContent;
             using (FileStorage fileStorage = FileStorageFactory.GetInstance(credentials))
             {
                 // Delegate request
-                mc = fileStorage.Get(repositoryName, path);
+                fileContent = fileStorage.Get(repositoryName, path);
             }
-            return mc;
+            return fileContent;
         }
 
         /// <summary>
