@@ -68,12 +68,10 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
 		{
 			string srcFileName = CheckInRepository( Path.Combine( _repositoryDirectory, path ), FileStorageErrorCode.Copy );
 
-			byte[] rawBytes;
 			FileContent fileContent;
 			try
 			{
-				rawBytes = File.ReadAllBytes( srcFileName );
-				fileContent = new FileContent( rawBytes );
+				fileContent = new FileContent( File.ReadAllBytes( srcFileName ) );
 			}
 			catch( UnauthorizedAccessException e )
 			{
@@ -258,8 +256,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
 				DirectoryInfo di = new DirectoryInfo( physicalPath );
 				di.Attributes = di.Attributes & ~FileAttributes.ReadOnly;
 
-				FileSystemInfo[] fsis = di.GetFileSystemInfos();
-				foreach( FileSystemInfo fsi in fsis )
+				foreach( FileSystemInfo fsi in di.GetFileSystemInfos() )
 				{
 					MakeWriteable( fsi.FullName );
 				}

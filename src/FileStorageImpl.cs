@@ -45,8 +45,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
 		{
 			string repositoryDirectory = GetRepositoryDirectory( repositoryName );
 			FileRepository fileRepository = new FileRepository( repositoryDirectory );
-			FileContent fileContent = fileRepository.Get( path );
-			return fileContent;
+			return fileRepository.Get( path );
 		}
 
 		public override void Create( FileContent fileContent, string repositoryName, string path )
@@ -273,8 +272,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
 
 			string password = ComponentEncryption.CreateComponentPassword( FILESTORAGE );
 
-			ComponentName componentName = new ComponentName( FILESTORAGE, password );
-			return componentName;
+			return new ComponentName( FILESTORAGE, password );
 		}
 		#endregion
 

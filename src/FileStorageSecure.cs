@@ -123,7 +123,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
 		{
 			if( impl != null )
 			{
-				if( ( impl ).CreationStrategyType == InstanceCreationStrategyType.Private )
+				if( impl.CreationStrategyType == InstanceCreationStrategyType.Private )
 				{
 					impl.OnDispose();
 				}

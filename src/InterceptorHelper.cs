@@ -36,8 +36,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
                         try
                         {
                             // Retrieve interceptor class name from configuration.
-                            String interceptorClass = null;
-                            interceptorClass = FileStorage.ConfigurationManager.DeploymentSpec.InterceptorClass;
+                            String interceptorClass = FileStorage.ConfigurationManager.DeploymentSpec.InterceptorClass;
 
                             // If specified in configuration, try to locate it.
                             if (ValueUtility.IsNotEmptyOrNullString(interceptorClass))

@@ -57,8 +57,7 @@ namespace BrariVan.Core.FileStorage.FileStorageImpl
             {
                 if (this._remotingPort <= 0)
                 {
-                    String val = "";
-                    val = DeploymentSpec.RemotingPort.ToString();
+                    String val = DeploymentSpec.RemotingPort.ToString();
                     try
                     {
                         this._remotingPort = Int32.Parse(val);
